@@ -57,8 +57,8 @@ namespace SPORTidentComponent
                 return STATUSNAME[runTime / STATUSKOEF];
         }
         /// <summary>
-        /// With sec10, only the tenths digit is dropped in when tsec is under 10; tsec 45 still
-        /// prints two digits, so 123456 gives "00:20:34.56" as written.
+        /// With sec10, nonzero hundredths print as two digits, so 123456 gives "00:20:34.56" and
+        /// 123405 gives "00:20:34.05"; zero prints as ".0".
         /// </summary>
         public static string IntResToHMS(int resInt, bool sec10 = true, SimeFileNoTimeFormat noTimeString = SimeFileNoTimeFormat.txt)
         {
@@ -85,7 +85,7 @@ namespace SPORTidentComponent
                 int tsec = t2 - sec * 100;
 
                 if (sec10)
-                    return string.Format("{0,2:D2}:{1,2:D2}:{2,2:D2}.{3,1:D1}", hour, min, sec, tsec);
+                    return string.Format("{0,2:D2}:{1,2:D2}:{2,2:D2}.{3:00;;0}", hour, min, sec, tsec);
                 else
                     return string.Format("{0,2:D2}:{1,2:D2}:{2,2:D2}", hour, min, sec);
             }
@@ -118,7 +118,7 @@ namespace SPORTidentComponent
             int tsec = t2 - sec * 100;
 
             if (sec10)
-                raceTime = string.Format("{0,2:D2}:{1,2:D2}:{2,2:D2}.{3,1:D1}", hour, min, sec, tsec);
+                raceTime = string.Format("{0,2:D2}:{1,2:D2}:{2,2:D2}.{3:00;;0}", hour, min, sec, tsec);
             else
                 raceTime = string.Format("{0,2:D2}:{1,2:D2}:{2,2:D2}", hour, min, sec);
 

@@ -104,7 +104,7 @@ internal class Program
                     }
                     while (_continue)
                     {
-                        string? str = Console.ReadLine();
+                        string? str = Console.ReadLine() ?? "q";
                         if (str.Length > 0)
                         {
                             switch (str[0])
@@ -169,7 +169,7 @@ internal class Program
                                     // Frame is 0x21, length 0x0C, 'C', mode, cp, beep, year-2000,
                                     // month, day, weekday, hour, minute, second, 0. That is 12
                                     // payload bytes and 14 bytes in all.
-                                    byte[] msg_send = new byte[] { 0x21, 0x0C, 0x43, mode, cp, beep, (byte)(dtNow.Year - 2000), (byte)dtNow.Month, (byte)(dtNow.Day == 0 ? 7 : dtNow.Day), (byte)dtNow.DayOfWeek, (byte)dtNow.Hour, (byte)dtNow.Minute, (byte)dtNow.Second, 0x00 };
+                                    byte[] msg_send = new byte[] { 0x21, 0x0C, 0x43, mode, cp, beep, (byte)(dtNow.Year - 2000), (byte)dtNow.Month, (byte)dtNow.Day, (byte)(dtNow.DayOfWeek == 0 ? 7 : (int)dtNow.DayOfWeek), (byte)dtNow.Hour, (byte)dtNow.Minute, (byte)dtNow.Second, 0x00 };
                                     Thread.Sleep(999 - dtNow.Millisecond);
                                     _serialPort.Write(msg_send, 0, 14);
                                     Console.WriteLine("[Conf sent]");
@@ -263,10 +263,8 @@ internal class Program
                                 var cdnow = DateTime.Now;
                                 int len = data[1];
                                 rapos += len + 2;
-                                // Compares the payload length with the whole buffer, not with the
-                                // bytes left after the header, so a frame cut off by the read can
-                                // still index past its data.
-                                if (data.Length >= len)
+                                // A frame cut off by the read, or one with no payload, is skipped.
+                                if (rapos <= rlen && len > 0)
                                 {
                                     var msg = new byte[len];
                                     Array.Copy(data, 2, msg, 0, len);
@@ -394,7 +392,7 @@ internal class Program
                 Thread.Sleep(200);
 
             }
-            catch (TimeoutException e)
+            catch (Exception e)
             {
                 Console.WriteLine("Port timeout or error: " + e.Message + " ");
             }

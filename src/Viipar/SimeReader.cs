@@ -64,7 +64,7 @@ public static class SimeReader
         {
             Array.Copy(viiparData, 15 + pn, tp, 0, 3);
             // Times are rounded down to a multiple of secround, e.g. 127 with secround 5 gives
-            // 125. A secround of 0, the default when seaded.json leaves it out, throws here.
+            // 125. A secround of 0 throws here; when seaded.json leaves it out it is 1.
             vtimes.Add(new ViiparTime() { Control = viiparData[18 + pn], TimeSecs = Common.NfcTimeSec(tp) / simeConf.secround * simeConf.secround });
             if (viiparData[18 + pn] != 0)
             {

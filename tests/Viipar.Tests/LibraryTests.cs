@@ -14,7 +14,8 @@ public class LibraryTests
         Assert.Equal("DNF", SPORTidentCommon.IntResToMS(300012300));
 
         Assert.Equal("00:20:34.56", SPORTidentCommon.IntResToHMS(123456));
-        Assert.Equal("00:20:34.5", SPORTidentCommon.IntResToHMS(123405));
+        Assert.Equal("00:20:34.05", SPORTidentCommon.IntResToHMS(123405));
+        Assert.Equal("00:20:34.0", SPORTidentCommon.IntResToHMS(123400));
         Assert.Equal("00:20:34", SPORTidentCommon.IntResToHMS(123456, false));
         Assert.Equal("-", SPORTidentCommon.IntResToHMS(-1));
         Assert.Equal("??:??:??", SPORTidentCommon.IntResToHMS(-1, true, SPORTidentCommon.SimeFileNoTimeFormat.missing));
@@ -26,6 +27,8 @@ public class LibraryTests
         Assert.Equal(("01:00:00.0", "DNF"), (raceTime, status));
         SPORTidentCommon.SplitResult(372350, false, out raceTime, out status);
         Assert.Equal(("01:02:03", "C"), (raceTime, status));
+        SPORTidentCommon.SplitResult(372305, true, out raceTime, out status);
+        Assert.Equal(("01:02:03.05", "C"), (raceTime, status));
         SPORTidentCommon.SplitResult(-1, true, out raceTime, out status);
         Assert.Equal(("??:??:??", "-"), (raceTime, status));
     }
@@ -72,7 +75,7 @@ public class LibraryTests
         Assert.Equal((31, SPORTidentCommon.SimeControlStatus.ok, 3672400), (punch.ControlCode, punch.ControlStatus, punch.PunchTime));
         Assert.Equal(line + ";", res.ToSimeString(SimeResultsFormat.extended, true));
         Assert.Equal("12;0;Mari;Maasikas;OK Ilves;M21;00:25:31;C;0;10:00:00;31;+;10:12:04;10:25:31;", res.ToSimeString(SimeResultsFormat.standard, false));
-        Assert.Equal(-1, new SimeResults(line + ";").Result.FinishTime);
+        Assert.Equal(line + ";", new SimeResults(line + ";").ToSimeString(SimeResultsFormat.extended, true));
 
         var list = new List<SimeResults>
         {

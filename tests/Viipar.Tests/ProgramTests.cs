@@ -129,11 +129,26 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
+    public void MalformedFramesLeaveTheReaderRunning()
+    {
+        var device = Device();
+        var viipar = Viipar();
+        device.Type("x 2A 00");
+        viipar.WaitFor("VIIPAR >> \nerror\n");
+        device.Type("x 2A 03 4F 00");
+        viipar.WaitFor("VIIPAR >> \nerror\n", 2);
+        device.Type("x 2A 0E 43 09 01 01 1A 0C 0E 01 0A 00 00 00 00 00");
+        viipar.WaitFor("Port timeout or error: ");
+        device.Type($"D {Card1}");
+        viipar.WaitFor($"PunchD# TP: 1 nfcid: {Card1}");
+    }
+
+    [Fact]
     public void SimeModeWritesResultFiles()
     {
         File.WriteAllText(Path.Combine(dir, "seaded.json"), $$"""
             { "port": "{{Port}}", "runners_file": "runners.txt", "chips_file": "chips.txt", "sime_file": "sime.txt",
-              "result_file": "results.txt", "controls": [], "startcp": 0, "finishcp": -1, "secround": 100, "countloop": -1 }
+              "result_file": "results.txt", "controls": [], "startcp": 0, "finishcp": -1, "countloop": -1 }
             """);
         File.WriteAllText(Path.Combine(dir, "chips.txt"), $"101;{Card1}\n102;{Card2}\n103;{Card3}\n");
         File.WriteAllText(Path.Combine(dir, "runners.txt"), "1;101;Mari;Maasikas;OK Ilves;W21\n2;102;Kati;Kask;Rakvere OK;W21\n3;103;Jaan;Tamm;OK Ilves;M21\n");
@@ -141,7 +156,7 @@ public sealed class ProgramTests : IDisposable
         var viipar = Start("Viipar.dll", "-sime");
         device.WaitFor("<< 21-01-63");
         device.Type($"A {Card1} 0=10:00:00.00 5=10:05:00.00 9=10:20:00.00",
-            $"A {Card2} 0=10:00:00.00 5=10:06:00.00 9=10:18:00.00",
+            $"A {Card2} 0=10:00:00.00 5=10:06:00.00 9=10:18:00.05",
             $"A {Card3} 0=11:00:00.00 5=11:07:00.00 9=11:30:00.00",
             $"A {Unknown} 0=11:00:00.00 5=11:05:00.00 9=11:25:00.00");
         Assert.Contains($"Missing Chip ::  {Unknown}", viipar.WaitFor($" {Unknown} : Name:"));
@@ -150,7 +165,7 @@ public sealed class ProgramTests : IDisposable
         Assert.Equal(4, sime.Length);
         Assert.StartsWith("1;101;Mari;Maasikas;OK Ilves;W21;00:20:00.0;C;", sime[0]);
         Assert.StartsWith("3;103;Jaan;Tamm;OK Ilves;M21;00:30:00.0;C;", sime[2]);
-        Assert.Contains("** M21 **\n  1 00:30:00.0  Jaan TAMM (OK Ilves) \n** W21 **\n  1 00:18:00.0  Kati KASK (Rakvere OK) \n  2 00:20:00.0  Mari MAASIKAS (OK Ilves) \n",
+        Assert.Contains("** M21 **\n  1 00:30:00.0  Jaan TAMM (OK Ilves) \n** W21 **\n  1 00:18:00.05 Kati KASK (Rakvere OK) \n  2 00:20:00.0  Mari MAASIKAS (OK Ilves) \n",
             File.ReadAllText(Path.Combine(dir, "results.txt")).ReplaceLineEndings("\n"));
     }
 

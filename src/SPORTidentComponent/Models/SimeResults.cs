@@ -94,11 +94,11 @@ namespace SPORTidentComponent.Models
                         Result.StartTime = SPORTidentCommon.StrHMSToResInt(items[9]);
                         // The finish is always the last field, whatever number of punches come
                         // before it.
-                        Result.FinishTime = SPORTidentCommon.StrHMSToResInt(items[items.Length - 1]);
+                        Result.FinishTime = SPORTidentCommon.StrHMSToResInt(items[items.Length - (simeLine.EndsWith(SIME_DEL) ? 2 : 1)]);
                         Result.Punches = new List<SimeTimeControl>();
-                        // 14 fields give (14 - 11) / 3 = 1 punch at items 10 to 12; with a
-                        // trailing delimiter the last item is empty, so that blank is what gets
-                        // read as the finish.
+                        // 14 fields give (14 - 11) / 3 = 1 punch at items 10 to 12; a trailing
+                        // delimiter adds an empty item, which the division drops and the finish
+                        // skips.
                         for (int i = 0; i < (items.Length - 11) / 3; i++)
                         {
                             Result.Punches.Add(

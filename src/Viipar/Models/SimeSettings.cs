@@ -14,6 +14,8 @@ public class SimeSettings
         finishcp = 1;
         sime_file = "sime_resultUTF.txt";
         result_file = string.Empty;
+        controls = new();
+        secround = 1;
 
     }
     public string port { get; set; }
