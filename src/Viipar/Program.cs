@@ -26,8 +26,7 @@ internal class Program
 
     private static void Main(string[] args)
     {
-        _ = StringComparer.OrdinalIgnoreCase;
-        Thread thread1 = new (ReadSerial);
+        Thread readerThread = new (ReadSerial);
         Console.WriteLine("Viipar 2020-2022 it: Mart Kask");
         try
         {
@@ -94,7 +93,7 @@ internal class Program
                 {
                     _serialPort.Open();
                     _continue = true;
-                    thread1.Start();
+                    readerThread.Start();
                     if (isSimeMode)
                     {
                         // Sent once at start in -sime mode; the last byte is 'c', the same
@@ -181,7 +180,7 @@ internal class Program
                     }
                     // Join before Close so the reader thread sees _continue false and exits before
                     // the port is disposed.
-                    thread1.Join();
+                    readerThread.Join();
                     _serialPort.Close();
                 }
             }
