@@ -15,7 +15,7 @@ namespace Viipar
             return BitConverter.ToString(nfcid);
         }
 
-        internal static int NfcTimeSec(byte[] nfctime)
+        internal static int NfcTime(byte[] nfctime)
         {
             // The three bytes are read little-endian: bytes 0x10, 0x00, 0x01 give 65536 + 16 =
             // 65552.
@@ -23,14 +23,13 @@ namespace Viipar
         }
 
         /// <summary>
-        /// The input is hundredths despite the name: 360000 per hour, so 370050 gives
+        /// The input is in hundredths of a second: 360000 per hour, so 370050 gives
         /// "01:00:10.50".
         /// </summary>
-        internal static string TimeInString(int TimeSeconds)
+        internal static string TimeInString(int hundredths)
         {
-            int timesec = TimeSeconds;
-            int h = timesec / 360000;
-            int h1 = timesec - (h * 360000);
+            int h = hundredths / 360000;
+            int h1 = hundredths - (h * 360000);
             int m = h1 / 6000;
             int m1 = h1 - (m * 6000);
             int s = m1 / 100;

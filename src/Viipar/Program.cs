@@ -322,7 +322,7 @@ internal class Program
                                             // Backup record: uid at msg[3..10], 3-byte time at
                                             // msg[15..17] and the control number at msg[18].
                                             Array.Copy(msg, 15, tp, 0, 3);
-                                            string TimeSTR = Common.TimeInString(Common.NfcTimeSec(tp));
+                                            string TimeSTR = Common.TimeInString(Common.NfcTime(tp));
                                             strOutput = $"Punch# CP: {msg[1]}/{msg[18]} NFC-id: {Common.NFCId(uid)}, Time: {TimeSTR}";
                                             SaveToFile($"{Common.NFCId(uid)}|{msg[1]}|{TimeSTR}|{msg[2]}");
                                             break;
@@ -337,7 +337,7 @@ internal class Program
                                             for (int pn = 0; pn < msg[13] - 4; pn += 4)
                                             {
                                                 Array.Copy(msg, 15 + pn, tp, 0, 3);
-                                                TimeSTR = Common.TimeInString(Common.NfcTimeSec(tp));
+                                                TimeSTR = Common.TimeInString(Common.NfcTime(tp));
                                                 strOutput += $"P {msg[18 + pn]}: {TimeSTR}\r\n";
                                                 resultLine += $"{msg[18 + pn]}|{TimeSTR}|";
                                             }
@@ -357,7 +357,7 @@ internal class Program
                                                 Array.Copy(msg, 3, uid, 0, 8);
                                                 Array.Reverse(uid);
                                                 Array.Copy(msg, 12, tp, 0, 3);
-                                                string mTimeSTR = Common.TimeInString(Common.NfcTimeSec(tp));
+                                                string mTimeSTR = Common.TimeInString(Common.NfcTime(tp));
                                                 strOutput = $"Mem CP: {msg[1]} NFC-id: {Common.NFCId(uid)}, Time: {mTimeSTR}";
                                                 SaveToFile($"{Common.NFCId(uid)}|{msg[1]}|{mTimeSTR}|{msg[2]}");
                                             }

@@ -65,7 +65,7 @@ public static class SimeReader
             Array.Copy(viiparData, 15 + pn, tp, 0, 3);
             // Times are rounded down to a multiple of secround, e.g. 127 with secround 5 gives
             // 125. A secround of 0 throws here; when seaded.json leaves it out it is 1.
-            vtimes.Add(new ViiparTime() { Control = viiparData[18 + pn], TimeSecs = Common.NfcTimeSec(tp) / simeConf.secround * simeConf.secround });
+            vtimes.Add(new ViiparTime() { Control = viiparData[18 + pn], Time = Common.NfcTime(tp) / simeConf.secround * simeConf.secround });
             if (viiparData[18 + pn] != 0)
             {
                 lastCpIndex = vtimes.Count - 1;
@@ -76,12 +76,12 @@ public static class SimeReader
         {
             // startcp and finishcp are indexes into the punch list, not control codes; -1 takes
             // the start from the runner record or the finish from the last punch with a control.
-            RaceResult result = new RaceResult() { StartTime = (simeConf.startcp == -1) ? runner.StartTime : vtimes[simeConf.startcp].TimeSecs, FinishTime = (simeConf.finishcp == -1 || vtimes[simeConf.finishcp].Control == 0) ? -1 : vtimes[simeConf.finishcp].TimeSecs };
+            RaceResult result = new RaceResult() { StartTime = (simeConf.startcp == -1) ? runner.StartTime : vtimes[simeConf.startcp].Time, FinishTime = (simeConf.finishcp == -1 || vtimes[simeConf.finishcp].Control == 0) ? -1 : vtimes[simeConf.finishcp].Time };
 
             // A last control at index 0 or 1 is not used as the finish.
             if (simeConf.finishcp == -1 && lastCpIndex > 1 && lastCpIndex < vtimes.Count)
             {
-                result.FinishTime = vtimes[lastCpIndex].TimeSecs;
+                result.FinishTime = vtimes[lastCpIndex].Time;
             }
             if (result.FinishTime == -1 || result.FinishTime <= result.StartTime)
             {
@@ -104,17 +104,18 @@ public static class SimeReader
                 int lastTime = -1;
                 for (byte tp2 = 2; tp2 < lastCpIndex; tp2++)
                 {
-                    // Punches within 100 s of the previous one kept are dropped as repeats. Only
-                    // entries between index 2 and the last control are taken as course punches.
-                    if (Math.Abs(lastTime - vtimes[tp2].TimeSecs) > 100)
+                    // Punches within one second (100 hundredths) of the previous one kept are
+                    // dropped as repeats. Only entries between index 2 and the last control are
+                    // taken as course punches.
+                    if (Math.Abs(lastTime - vtimes[tp2].Time) > 100)
                     {
                         if (vtimes[tp2].Control != 0)
-                            result.Punches.Add(new SimeTimeControl() { ControlCode = vtimes[tp2].Control, PunchTime = vtimes[tp2].TimeSecs, ControlStatus = SPORTidentCommon.SimeControlStatus.ok });
+                            result.Punches.Add(new SimeTimeControl() { ControlCode = vtimes[tp2].Control, PunchTime = vtimes[tp2].Time, ControlStatus = SPORTidentCommon.SimeControlStatus.ok });
                         if (simeConf.countloop != -1 && vtimes[tp2].Control == simeConf.countloop)
                         {
                             loopcount++;
                         }
-                        lastTime = vtimes[tp2].TimeSecs;
+                        lastTime = vtimes[tp2].Time;
                     }
                 }
 
@@ -125,7 +126,7 @@ public static class SimeReader
                 foreach (var cp in simeConf.controls)
                 {
                     if (vtimes[cp].Control != 0)
-                        result.Punches.Add(new SimeTimeControl() { ControlCode = vtimes[cp].Control, PunchTime = vtimes[cp].TimeSecs, ControlStatus = SPORTidentCommon.SimeControlStatus.ok });
+                        result.Punches.Add(new SimeTimeControl() { ControlCode = vtimes[cp].Control, PunchTime = vtimes[cp].Time, ControlStatus = SPORTidentCommon.SimeControlStatus.ok });
                     else
                         result.Punches.Add(new SimeTimeControl() { ControlCode = cp, PunchTime = -1, ControlStatus = SPORTidentCommon.SimeControlStatus.ok });
                 }
