@@ -64,7 +64,7 @@ internal class Program
                                 // Each chips file line is "number;nfchex"; any line without
                                 // exactly one ';' is skipped. The number is upper-cased and the
                                 // hex trimmed so lookups match.
-                                string?[]? ln = sr2.ReadLine().Split(';');
+                                string[] ln = sr2.ReadLine().Split(';');
                                 if (ln.Length == 2)
                                 {
                                     SimeReader.chipDbs.Add(new Viipar.Models.ChipDb() { Number = ln[0].ToUpper(), NfcHex = ln[1].Trim() });
@@ -248,17 +248,17 @@ internal class Program
                         // the tail.
                         Array.Copy(raw_data, rapos, data, 0, rlen - rapos);
 
-                        switch ((char)data[0])
+                        switch (data[0])
                         {
-                            case (char)0x80:
-                            case (char)0x87:
-                            case (char)0x8E:
+                            case 0x80:
+                            case 0x87:
+                            case 0x8E:
                                 strOutput = "Dbg:" + BitConverter.ToString(data);
                                 // Debug frames are printed whole and skipped as 2 header bytes
                                 // plus their length.
                                 rapos += data[1] + 2;
                                 break;
-                            case (char)0x2A:  // NFC command
+                            case 0x2A:  // NFC command
                                 var cdnow = DateTime.Now;
                                 int len = data[1];
                                 rapos += len + 2;

@@ -133,8 +133,7 @@ namespace SPORTidentComponent.Models
                 //  [|db number]
                 if ((format == SimeResultsFormat.extended) && !string.IsNullOrEmpty(Runner.DbNumber))
                 {
-                    // Runner.DbNumber is a string; calling ToString on it returns that same value.
-                    result += '|' + Runner.DbNumber.ToString();
+                    result += '|' + Runner.DbNumber;
                 }
 
 
