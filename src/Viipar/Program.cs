@@ -448,9 +448,9 @@ internal class Program
                     pzVal = classpos.ToString();
                     ptime = sr.Result.ResultTime;
                 }
-                // Times outside 0..100000000 get no place; this includes the 300000000 that
+                // Times outside 0..STATUSKOEF get no place; this includes the 300000000 that
                 // SaveSimeResult writes for a missing or invalid finish.
-                if (sr.Result.ResultTime < 0 || sr.Result.ResultTime > 100000000)
+                if (sr.Result.ResultTime < 0 || sr.Result.ResultTime > SPORTidentComponent.SPORTidentCommon.STATUSKOEF)
                 {
                     pzVal = string.Empty;
                 }
