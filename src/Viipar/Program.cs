@@ -430,7 +430,7 @@ internal class Program
             sresults.Sort();
             string className = string.Empty;
             int classpos = 0;
-            string pzVal = string.Empty;
+            string placeText = string.Empty;
             int ptime = -1;
             StringBuilder sb = new();
             foreach (var sr in sresults)
@@ -445,16 +445,16 @@ internal class Program
                 classpos++;
                 if (ptime != sr.Result.ResultTime)
                 {
-                    pzVal = classpos.ToString();
+                    placeText = classpos.ToString();
                     ptime = sr.Result.ResultTime;
                 }
                 // Times outside 0..STATUSKOEF get no place; this includes the 300000000 that
                 // SaveSimeResult writes for a missing or invalid finish.
                 if (sr.Result.ResultTime < 0 || sr.Result.ResultTime > SPORTidentComponent.SPORTidentCommon.STATUSKOEF)
                 {
-                    pzVal = string.Empty;
+                    placeText = string.Empty;
                 }
-                _ = sb.AppendLine($"{pzVal,3} {SPORTidentComponent.SPORTidentCommon.IntResToHMS(sr.Result.ResultTime, true, SPORTidentComponent.SPORTidentCommon.SimeFileNoTimeFormat.txt),-11} {sr.Runner.FirstName ?? ""} {(sr.Runner.LastName ?? "").ToUpper()} ({sr.Runner.ClubName ?? ""}) ");
+                _ = sb.AppendLine($"{placeText,3} {SPORTidentComponent.SPORTidentCommon.IntResToHMS(sr.Result.ResultTime, true, SPORTidentComponent.SPORTidentCommon.SimeFileNoTimeFormat.txt),-11} {sr.Runner.FirstName ?? ""} {(sr.Runner.LastName ?? "").ToUpper()} ({sr.Runner.ClubName ?? ""}) ");
             }
             File.WriteAllText(SimeReader.simeConf.result_file, sb.ToString());
         }
